@@ -62,7 +62,7 @@ namespace ROCIShell.Tests
 		{
 			string[] printed = Run("ls\nq\n");
 
-			Assert.Contains("  cam\r\n", printed[1].Replace(Environment.NewLine, "\r\n"));
+			Assert.Contains("  cam" + Environment.NewLine, printed[1]);
 			Assert.Contains("  " + nested, printed[1]);
 		}
 
