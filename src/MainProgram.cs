@@ -15,9 +15,8 @@ namespace ROCIShell
 			while (true)
 			{
 				Console.Write("ROCI>");
-				// ReadLine returns null at end of input, which makes TrimStart throw and ends the
-				// loop.
-				string line = Console.ReadLine().TrimStart(new char[] {' '});
+				// ReadLine returns null at end of input, which is taken as a quit.
+				string line = (Console.ReadLine() ?? "q").TrimStart(new char[] {' '});
 				string[] split = line.Split(new char[] {' '});
 				command = split[0].ToLower();
 				

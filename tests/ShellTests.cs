@@ -48,13 +48,14 @@ namespace ROCIShell.Tests
 		}
 
 		[Fact]
-		public void HelpListsTheCommandsAndQShutsTheKernelDown()
+		public void HelpListsTheCommandsAndQOrEndOfInputShutsTheKernelDown()
 		{
 			string[] printed = Run("help\nq\n");
 
 			Assert.Contains("inject taskName", printed[1]);
 			Assert.Contains("kill taskName", printed[1]);
 			Assert.StartsWith("ROCI Shutting down...", printed[2]);
+			Assert.StartsWith("ROCI Shutting down...", Run("inject cam\n")[2]);
 		}
 
 		[Fact]
