@@ -31,7 +31,7 @@ namespace ROCIShell.Tests
 		}
 
 		// Types the lines at the program's own prompt and returns what each command printed, in
-		// order; the input must end with q, which shuts a local kernel down.
+		// order; q, or the end of the input, shuts a local kernel down.
 		private static string[] Run(string input, params string[] args)
 		{
 			TextWriter console = Console.Out;
